@@ -134,8 +134,8 @@ internal static class Ppk
         var cabecera = new byte[28];
         if (fs.Read(cabecera) != 28 || !cabecera.AsSpan(0, 4).SequenceEqual(Magia))
             throw new InvalidDataException("Archivo de datos no valido.");
-        var sal = cabecera[4..20];
-        var prefijo = cabecera[20..28];
+        var sal = cabecera.AsSpan(4, 16).ToArray();
+        var prefijo = cabecera.AsSpan(20, 8).ToArray();
         using var key = new AesGcm(Clave(sal), 16);
         var cif = new byte[Trozo];
         var claro = new byte[Trozo];

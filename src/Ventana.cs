@@ -92,21 +92,25 @@ internal sealed class Ventana : Form
         desinstalar.Click += async (_, _) => { if (desinstalar.Enabled) await Ejecutar(Desinstalar, esInstalar: false); };
         ruta.TextChanged += (_, _) => { ActualizarRuta(); ayuda.SetToolTip(ruta, ruta.Text); };
 
-        detectada = elegidaFuera ?? DetectarJuego();
-        ruta.Text = detectada ?? "";
-        ActualizarRuta();
-        if (ruta.Text.Length > 0)
-        {
-            resultado.Mostrar(TipoMensaje.Info, "Todo preparado", "Pulsa «Instalar traducción». Tarda unos minutos; no hace falta hacer nada más.");
-        }
-        else
-        {
-            resultado.Mostrar(TipoMensaje.Aviso, "Elige la carpeta del juego",
-                "No lo he encontrado en Steam. Pulsa «Buscar...» y elige la carpeta que contiene Dangan3Win.exe.");
-        }
         registro.Bounds = new Rectangle(14, 80, 676, 78);      // deja sitio al panel de resultado
-        Log(ruta.Text.Length > 0 ? "Juego encontrado automáticamente." : "No encontré el juego: pulsa \"Buscar...\".");
-        Log("Cierra el juego antes de instalar o desinstalar.");
+        // Al cargar, y no aquí, para que la carpeta de Elegir ya esté puesta.
+        Load += (_, _) =>
+        {
+            detectada = elegidaFuera ?? DetectarJuego();
+            ruta.Text = detectada ?? "";
+            ActualizarRuta();
+            if (ruta.Text.Length > 0)
+            {
+                resultado.Mostrar(TipoMensaje.Info, "Todo preparado", "Pulsa «Instalar traducción». Tarda unos minutos; no hace falta hacer nada más.");
+            }
+            else
+            {
+                resultado.Mostrar(TipoMensaje.Aviso, "Elige la carpeta del juego",
+                    "No lo he encontrado en Steam. Pulsa «Buscar...» y elige la carpeta que contiene Dangan3Win.exe.");
+            }
+            Log(ruta.Text.Length > 0 ? "Juego encontrado automáticamente." : "No encontré el juego: pulsa \"Buscar...\".");
+            Log("Cierra el juego antes de instalar o desinstalar.");
+        };
     }
 
     static Label Seccion(string texto, int y) => new()
