@@ -50,7 +50,7 @@ internal sealed class BotonPlano : Lienzo {
     protected override void Pintar(Graphics g) {
         bool relleno = Estilo == Estilos.Relleno;
         Color fondo = relleno ? Tema.Rosa : Tema.Tarjeta;
-        Color borde = relleno ? Tema.Rosa : encima ? Tema.Rosa : Tema.Borde;
+        Color borde = relleno || encima ? Tema.Rosa : Tema.Borde;
         Color texto = relleno ? Color.White : Tema.Texto;
         if (!Enabled) {
             fondo = Tema.Mezcla(fondo, Tema.Fondo, .6f);
