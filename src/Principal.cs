@@ -362,6 +362,7 @@ internal static class Motor {
         }
         // For each CPK, any previous translation is restored and its backup deleted before Aplicar
         // runs, so the new backup starts from the original file.
+        var hechos = new System.Collections.Generic.List<(string Cpk, string Respaldo)>();
         foreach (var (nombre, cpk, origen, backRes) in pendientes) {
             if (File.Exists(Path.Combine(backRes, "deshacer.json"))) {
                 log("Quitando la versión anterior de la traducción en " + nombre + "...");
@@ -373,18 +374,19 @@ internal static class Motor {
             try {
                 int n = Cpk.Aplicar(cpk, origen, backRes, new System.Collections.Generic.HashSet<string>(), log);
                 log($"  {nombre}: {n} archivos traducidos.");
+                hechos.Add((cpk, backRes));
             } catch (Exception e) {
                 // Si a medias se toca el juego, se deshace y se sale: no dejamos
                 // un estado roto.
                 log($"Falló el parcheo de {nombre} ({e.Message}). Restaurando...");
-                // If Aplicar failed before writing deshacer.json there is nothing to undo, so the
-                // result counts as restored. CPKs patched earlier in this loop keep their
-                // translation.
+                // The CPKs patched earlier in this loop are restored too. If Aplicar failed before
+                // writing deshacer.json there is nothing to undo in this one, so it counts as restored.
                 bool ok = true;
-                if (File.Exists(Path.Combine(backRes, "deshacer.json"))) {
-                    ok = Cpk.Restaurar(cpk, backRes);
-                    Directory.Delete(backRes, true);
-                }
+                foreach (var (c, r) in hechos.Append((cpk, backRes)))
+                    if (File.Exists(Path.Combine(r, "deshacer.json"))) {
+                        ok &= Cpk.Restaurar(c, r);
+                        Directory.Delete(r, true);
+                    }
                 log(ok ? "Restaurado. El juego queda como estaba."
                        : "Restaurado lo posible. Usa en Steam \"Verificar integridad de los archivos\" para dejarlo como estaba.");
                 return;
