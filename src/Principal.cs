@@ -366,7 +366,11 @@ internal static class Motor {
         foreach (var (nombre, cpk, origen, backRes) in pendientes) {
             if (File.Exists(Path.Combine(backRes, "deshacer.json"))) {
                 log("Quitando la versión anterior de la traducción en " + nombre + "...");
-                Cpk.Restaurar(cpk, backRes);
+                // Tras «Verificar integridad» en Steam el CPK vuelve a ser el original: no hay
+                // nada que deshacer y el respaldo anterior sobra.
+                try { Cpk.Restaurar(cpk, backRes); }
+                catch (InvalidDataException) when (huellasJuego.TryGetValue(nombre, out string original)
+                                                   && Cpk.HuellaToc(cpk) == original) { }
                 Directory.Delete(backRes, true);
             }
 

@@ -137,6 +137,10 @@ public class MotorTests
         Assert.Contains("  demo.cpk: 2 archivos traducidos.", e.Registro);
         Assert.Equal(nuevoA, Leer(e.Cpk, "wrd_script/001/a.stx"));
         Assert.Equal(ConCeros(nuevoB, 400), Leer(e.Cpk, "b.dat"));
+        // «Verificar integridad» en Steam devuelve el CPK original; se vuelve a instalar.
+        File.WriteAllBytes(e.Cpk, e.Original);
+        e.Instalar();
+        Assert.Equal(nuevoA, Leer(e.Cpk, "wrd_script/001/a.stx"));
         e.Desinstalar();
         Assert.Equal(e.Original, File.ReadAllBytes(e.Cpk));
     }
