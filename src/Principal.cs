@@ -325,7 +325,7 @@ internal static class Motor {
 
         // Primero se comprueba todo; el juego solo se toca si no falla nada.
         var huellasJuego = LeerHuellas(baseDir);
-        var pendientes = new System.Collections.Generic.List<(string Nombre, string Cpk, string Origen, string Respaldo)>();
+        var pendientes = new List<(string Nombre, string Cpk, string Origen, string Respaldo)>();
         foreach (var dir in Directory.GetDirectories(datos)) {
             // The name is lowercased so the backup folder and the fingerprint lookup use one
             // spelling.
@@ -362,7 +362,7 @@ internal static class Motor {
         }
         // For each CPK, any previous translation is restored and its backup deleted before Aplicar
         // runs, so the new backup starts from the original file.
-        var hechos = new System.Collections.Generic.List<(string Cpk, string Respaldo)>();
+        var hechos = new List<(string Cpk, string Respaldo)>();
         foreach (var (nombre, cpk, origen, backRes) in pendientes) {
             if (File.Exists(Path.Combine(backRes, "deshacer.json"))) {
                 log("Quitando la versión anterior de la traducción en " + nombre + "...");
@@ -376,7 +376,7 @@ internal static class Motor {
 
             log("Parcheando " + nombre + "...");
             try {
-                int n = Cpk.Aplicar(cpk, origen, backRes, new System.Collections.Generic.HashSet<string>(), log);
+                int n = Cpk.Aplicar(cpk, origen, backRes, new HashSet<string>(), log);
                 log($"  {nombre}: {n} archivos traducidos.");
                 hechos.Add((cpk, backRes));
             } catch (Exception e) {
@@ -433,9 +433,9 @@ internal static class Motor {
 
     // huellas.txt: "nombre huella" por línea (huella del CPK original, sin
     // traducción).
-    public static System.Collections.Generic.Dictionary<string, string> LeerHuellas(string baseDir) {
+    public static Dictionary<string, string> LeerHuellas(string baseDir) {
         string f = Path.Combine(baseDir, "huellas.txt");
-        var h = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var h = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (!File.Exists(f)) return h;
         foreach (var linea in File.ReadAllLines(f)) {
             var partes = linea.Split(' ', StringSplitOptions.RemoveEmptyEntries);
