@@ -82,7 +82,7 @@ internal static class Cpk
                 // Only 0x50 columns take space in each row, at the accumulated offset. A 0x30
                 // column keeps its value in the schema, so its bytes are skipped. Other flags
                 // occupy nothing.
-                case 0x50: t.Cols[nombre] = ((flag & 15, fijo)); fijo += Tam[flag & 15]; break;
+                case 0x50: t.Cols[nombre] = (flag & 15, fijo); fijo += Tam[flag & 15]; break;
                 case 0x30: p += Tam[flag & 15]; break;
             }
         }
@@ -161,27 +161,27 @@ internal static class Cpk
         File.WriteAllBytes(Path.Combine(carpetaDeshacer, "toc.bin"), tocBak);
         var toc = Leer(fs, tocOff + 16);
 
-        var archivos = (int f) =>
+        var entrada = (int f) =>
         {
             var dir = toc.Cadena(f, "DirName");
             var nom = toc.Cadena(f, "FileName");
             // FileOffset is relative to the TOC chunk start, so adding tocOff gives the absolute
             // position in the CPK.
-            return (f, dir.Length > 0 ? dir + "/" + nom : nom,
-                tocOff + (long)toc.Entero(f, "FileOffset"), (long)toc.Entero(f, "FileSize"));
+            return (f, ruta: dir.Length > 0 ? dir + "/" + nom : nom,
+                pos: tocOff + (long)toc.Entero(f, "FileOffset"), tam: (long)toc.Entero(f, "FileSize"));
         };
-        var reg = Enumerable.Range(0, toc.NFilas).Select(archivos).ToList();
-        var lista = reg.OrderBy(x => x.Item3).ToList();
-        var porRuta = reg.ToDictionary(x => x.Item2, StringComparer.OrdinalIgnoreCase);
+        var reg = Enumerable.Range(0, toc.NFilas).Select(entrada).ToList();
+        var lista = reg.OrderBy(x => x.pos).ToList();
+        var porRuta = reg.ToDictionary(x => x.ruta, StringComparer.OrdinalIgnoreCase);
         // huecos de los archivos no usados (entre su inicio y el del siguiente archivo)
         var libre = new List<long[]>();
         for (int i = 0; i < lista.Count; i++)
-            if (NoUsados.IsMatch(lista[i].Item2))
-                libre.Add(new long[] { lista[i].Item3, i + 1 < lista.Count ? lista[i + 1].Item3 : etocOff, 0 });
+            if (NoUsados.IsMatch(lista[i].ruta))
+                libre.Add(new long[] { lista[i].pos, i + 1 < lista.Count ? lista[i + 1].pos : etocOff, 0 });
         // hueco disponible de cada archivo
         var huecoDe = new Dictionary<int, long>();
         for (int i = 0; i < lista.Count; i++)
-            huecoDe[lista[i].f] = (i + 1 < lista.Count ? lista[i + 1].Item3 : etocOff) - lista[i].Item3;
+            huecoDe[lista[i].f] = (i + 1 < lista.Count ? lista[i + 1].pos : etocOff) - lista[i].pos;
 
         int aplicados = 0;
         var reubicados = new List<(int f, string ruta, long pos, byte[] datos)>();
@@ -204,11 +204,11 @@ internal static class Cpk
                 throw new InvalidDataException(r + " no coincide con el original; usa en Steam \"Verificar integridad de los archivos\" y vuelve a instalar");
             // The limit is the gap up to the next file, not FileSize, so a file may grow in place
             // into the padding that follows it.
-            if (nuevo.Length > huecoDe[x.Item1])
+            if (nuevo.Length > huecoDe[x.f])
             {
                 // no entra en su sitio del CPK: se recoloca después en un hueco
                 // libre y su FileOffset/FileSize se reescribe
-                reubicados.Add((x.Item1, x.Item2, x.Item3, nuevo));
+                reubicados.Add((x.f, x.ruta, x.pos, nuevo));
                 continue;
             }
             bool usarInv = esDelta && File.Exists(f + "-inv");
@@ -217,37 +217,37 @@ internal static class Cpk
                 // The tail region is saved before the inverse region. On undo, which runs in
                 // reverse, the inverse is applied first to the nuevo.Length bytes, and then the
                 // tail beyond the old size is put back.
-                if (nuevo.Length > x.Item4)
+                if (nuevo.Length > x.tam)
                 {
                     // se respaldan los bytes que el archivo más largo pisa tras su fin
-                    var antes = new byte[nuevo.Length - x.Item4];
-                    fs.Position = x.Item3 + x.Item4;
+                    var antes = new byte[nuevo.Length - x.tam];
+                    fs.Position = x.pos + x.tam;
                     fs.ReadExactly(antes);
                     var antNom = $"region-{regiones.Count:D4}.bin";
                     File.WriteAllBytes(Path.Combine(carpetaDeshacer, antNom), antes);
-                    regiones.Add(new Region(x.Item3 + x.Item4, antes.Length, antNom));
+                    regiones.Add(new Region(x.pos + x.tam, antes.Length, antNom));
                 }
                 // inverso: al deshacer se aplica sobre los datos escritos para
                 // recuperar el original
                 var nomFich = $"inverso-{regiones.Count:D4}.pgdelta";
                 File.Copy(f + "-inv", Path.Combine(carpetaDeshacer, nomFich), true);
-                regiones.Add(new Region(x.Item3, nuevo.Length, nomFich, true));
+                regiones.Add(new Region(x.pos, nuevo.Length, nomFich, true));
                 // When the new data is shorter, zeros fill out the old size.
-                var region = new byte[Math.Max(nuevo.Length, x.Item4)];
+                var region = new byte[Math.Max(nuevo.Length, x.tam)];
                 nuevo.CopyTo(region, 0);
-                fs.Position = x.Item3; fs.Write(region);
+                fs.Position = x.pos; fs.Write(region);
             }
             else
             {
                 // The written span covers the larger of the new and old sizes, and any backup
                 // covers that same span.
-                EscribirRegion(x.Item3, nuevo, (int)Math.Max(nuevo.Length, x.Item4), !sinRespaldo.Contains(r));
+                EscribirRegion(x.pos, nuevo, (int)Math.Max(nuevo.Length, x.tam), !sinRespaldo.Contains(r));
             }
             // The sizes only ever grow. A shorter file keeps its old size and trails zeros.
-            if (nuevo.Length > x.Item4)
-                { CambiarTamano(x.Item1, nuevo.Length); }
+            if (nuevo.Length > x.tam)
+                CambiarTamano(x.f, nuevo.Length);
             if (!usarInv && sinRespaldo.Contains(r))
-                fijas.Add(new long[] { x.Item1, x.Item3 - tocOff, Math.Max(nuevo.Length, x.Item4) });
+                fijas.Add(new long[] { x.f, x.pos - tocOff, Math.Max(nuevo.Length, x.tam) });
             aplicados++;
         }
         // los sitios de los reubicados también quedan libres; se marcan con 1
@@ -270,24 +270,24 @@ internal static class Cpk
         });
         // reubicados: de mayor a menor, cada uno en el hueco libre más pequeño
         // en el que cabe; su entrada se reescribe (FileOffset y FileSize/ExtractSize)
-        foreach (var nuevos in reubicados.OrderByDescending(r => r.datos.Length))
+        foreach (var reubicado in reubicados.OrderByDescending(r => r.datos.Length))
         {
-            var nuevo = nuevos.datos;
+            var nuevo = reubicado.datos;
             // Best fit is used, with the largest files placed first. FirstOrDefault yields null
             // when no hole is big enough.
             var dest = libre.Where(h => h[1] - h[0] >= nuevo.Length).OrderBy(h => h[1] - h[0]).FirstOrDefault()
-                ?? throw new InvalidDataException("no hay espacio libre para " + nuevos.ruta);
+                ?? throw new InvalidDataException("no hay espacio libre para " + reubicado.ruta);
             long pos = dest[0];
             // Backup is forced when the hole was a relocated file's old slot.
-            EscribirRegion(pos, nuevo, nuevo.Length, dest[2] == 1 || !sinRespaldo.Contains(nuevos.ruta));
+            EscribirRegion(pos, nuevo, nuevo.Length, dest[2] == 1 || !sinRespaldo.Contains(reubicado.ruta));
             // Advance the hole start past the written data and round up to the next 2048-byte
             // boundary, so the next relocated file starts aligned. For example, pos 4096 and
             // length 3000 end at 7096, and the hole then starts at 8192.
             dest[0] = (pos + nuevo.Length + Align - 1) / Align * Align;
-            Escribir(fs, toc, nuevos.f, "FileOffset", (ulong)(pos - tocOff));
-            CambiarTamano(nuevos.f, nuevo.Length);
-            if (dest[2] == 0 && sinRespaldo.Contains(nuevos.ruta))
-                fijas.Add(new long[] { nuevos.f, pos - tocOff, nuevo.Length });
+            Escribir(fs, toc, reubicado.f, "FileOffset", (ulong)(pos - tocOff));
+            CambiarTamano(reubicado.f, nuevo.Length);
+            if (dest[2] == 0 && sinRespaldo.Contains(reubicado.ruta))
+                fijas.Add(new long[] { reubicado.f, pos - tocOff, nuevo.Length });
             aplicados++;
         }
         // Writing past the end would grow the file. Even then, finally still records what was
@@ -307,12 +307,12 @@ internal static class Cpk
         log($"  espacio libre restante: {libre.Sum(h => h[1] - h[0]) / 1048576.0:F1} MB");
         return aplicados;
 
-        byte[]? Contenido(string archivo, bool esDelta, (int, string, long, long) x)
+        byte[]? Contenido(string archivo, bool esDelta, (int f, string ruta, long pos, long tam) x)
         {
             if (!esDelta)
                 return File.ReadAllBytes(archivo);
-            var orig = new byte[x.Item4];
-            fs.Position = x.Item3; fs.ReadExactly(orig);
+            var orig = new byte[x.tam];
+            fs.Position = x.pos; fs.ReadExactly(orig);
             return Delta.Aplicar(orig, File.ReadAllBytes(archivo));
         }
 
