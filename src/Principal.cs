@@ -290,7 +290,7 @@ internal static class Motor {
 
     // Hay traducción empaquetada en esta carpeta: datos.ppk o datos\.
     public static bool HayDatos(string baseDir) =>
-        File.Exists(Path.Combine(baseDir, "datos.ppk")) || Directory.Exists(Path.Combine(baseDir, "datos"));
+        File.Exists(Path.Combine(baseDir, Ppk.Nombre)) || Directory.Exists(Path.Combine(baseDir, "datos"));
 
     // Número de CPK de la traducción empaquetada (huellas.txt: una línea por archivo).
     public static int NumeroCpk(string baseDir) => LeerHuellas(baseDir).Count;
@@ -298,7 +298,7 @@ internal static class Motor {
     // Instala desde datos.ppk, extraído a una carpeta temporal que se borra
     // al terminar; si no está, desde la carpeta datos\.
     public static void Instalar(string juego, string baseDir, Action<string> log) {
-        string ppk = Path.Combine(baseDir, "datos.ppk");
+        string ppk = Path.Combine(baseDir, Ppk.Nombre);
         if (!File.Exists(ppk)) { InstalarDesde(juego, baseDir, Path.Combine(baseDir, "datos"), log); return; }
         // Each run gets its own temporary folder, so an earlier leftover is never reused.
         string tmp = Path.Combine(Path.GetTempPath(), "pg-" + Guid.NewGuid().ToString("N"));

@@ -6,7 +6,6 @@ namespace ParcheadorDRV3;
 /// <summary>Interfaz moderna del instalador: cabecera con cuadros, estado visual del proceso y resultado destacado.</summary>
 internal sealed class Ventana : Form
 {
-    const string CarpetaJuego = "Danganronpa V3 Killing Harmony";
     const string AppIdSteam = "567640";
 
     readonly EtiquetaRuta ruta = new() { ForeColor = Tema.Texto, Font = Tema.Fuente("Segoe UI", 10.5f), Vacio = "Carpeta sin elegir" };
@@ -384,7 +383,7 @@ internal sealed class Ventana : Form
         // in the root.
         foreach (var raiz in raices.Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            string c1 = Path.Combine(raiz, "steamapps", "common", CarpetaJuego), c2 = Path.Combine(raiz, CarpetaJuego);
+            string c1 = Path.Combine(raiz, "steamapps", "common", Motor.CarpetaJuego), c2 = Path.Combine(raiz, Motor.CarpetaJuego);
             if (Motor.EsJuego(c1)) return c1;
             if (Motor.EsJuego(c2)) return c2;
         }
