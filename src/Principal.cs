@@ -148,7 +148,7 @@ internal sealed class PanelResultado : Lienzo {
 
         // The half-pixel inset keeps the one-pixel border crisp and inside the control.
         using (var p = Tema.Redondeado(new RectangleF(.5f, .5f, Width - 1.5f, Height - 1.5f), 8 * F)) {
-            using (var borde = new SolidBrush(Tema.Mezcla(Tema.Tarjeta, color, .12f))) g.FillPath(borde, p);
+            using (var fondo = new SolidBrush(Tema.Mezcla(Tema.Tarjeta, color, .12f))) g.FillPath(fondo, p);
             using (var lin = new Pen(Tema.Mezcla(Tema.Tarjeta, color, .45f))) g.DrawPath(lin, p);
         }
 
@@ -279,13 +279,13 @@ internal static class Motor {
     }
 
     private static string BuscarCpk(string win, string nombre) {
-        string dir = Path.Combine(win, nombre);
-        if (File.Exists(dir)) return dir;
+        string ruta = Path.Combine(win, nombre);
+        if (File.Exists(ruta)) return ruta;
         foreach (var f in Directory.EnumerateFiles(win))
             if (string.Equals(Path.GetFileName(f), nombre, StringComparison.OrdinalIgnoreCase)) return f;
         // When no match is found, the joined path is still returned, so the caller's File.Exists
         // reports it as missing.
-        return dir;
+        return ruta;
     }
 
     // Hay traducción empaquetada en esta carpeta: datos.ppk o datos\.

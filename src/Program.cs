@@ -20,8 +20,8 @@ internal static class Program
             return;
         }
         // Si el primer argumento es un juego reconocido, queda elegido en la ventana.
-        if (args.Length >= 1 && Motor.NormalizarJuego(args[0]) is { } direccionado)
-            app.Elegir(direccionado);
+        if (args.Length >= 1 && Motor.NormalizarJuego(args[0]) is { } juego)
+            app.Elegir(juego);
         Application.Run(app);
     }
 }

@@ -220,7 +220,7 @@ internal sealed class Ventana : Form
 
         var m = new Mensaje(Clasificar(texto), texto.Trim());
         registro.Agregar(m);
-        // Messages logged outside a run, such as those from the constructor, stay out of
+        // Messages logged outside a run, such as those at start-up, stay out of
         // mensajesTarea, so Terminar judges only the current run.
         if (!ejecutando) return;
         mensajesTarea.Add(m);
